@@ -12,6 +12,15 @@ using System.Windows.Forms;
 
 namespace Ixvavex
 {
+    /// <summary>一覧の 1 行。Kind が null なら「定義／使用」を出す</summary>
+    class ResultRow
+    {
+        public int Line, Col, Len;
+        public bool Def;
+        public string Context, Text, Kind;
+        public Color KindColor;
+    }
+
     /// <summary>検索結果の一覧</summary>
     class ResultPanel : Control
     {

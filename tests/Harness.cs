@@ -1,0 +1,115 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+
+// The forms share static settings (Cfg, L, Theme), so the tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Ixvavex.Tests
+{
+    /// <summary>MainForm as the program builds it; keys go through its own ProcessCmdKey.</summary>
+    class TestForm : MainForm
+    {
+        public TestForm(string path) : base(path) { }
+
+        public bool Press(Keys k) { Message m = new Message(); return ProcessCmdKey(ref m, k); }
+
+        public T Find<T>() where T : Control
+        {
+            foreach (Control c in Controls) if (c is T) return (T)c;
+            return null;
+        }
+
+        public EditorControl Ed { get { return Find<EditorControl>(); } }
+        public string[] Lines { get { return Ed.Buf.Lines.ToArray(); } }
+
+        /// <summary>Puts the caret right after the first occurrence of text on the line holding it.</summary>
+        public void CaretAfter(string text)
+        {
+            int ln = Ed.Buf.Lines.FindIndex(s => s.Contains(text));
+            Ed.MoveTo(new Pos(ln, Ed.Buf.Lines[ln].IndexOf(text) + text.Length), false);
+        }
+    }
+
+    static class H
+    {
+        public static readonly string Dir = Path.Combine(Path.GetTempPath(), "vega-tests");
+
+        public const string Config =
+            "hostname sw-core1\n!\nvlan 10\n name USERS\n!\nvlan 20\n name VOICE\n!\n" +
+            "interface GigabitEthernet1/0/1\n switchport trunk allowed vlan 10,20,99\n channel-group 1 mode active\n!\n" +
+            "interface GigabitEthernet1/0/2\n description pc-101 0050.56a1.2b3c\n switchport access vlan 10\n ip access-group USER-IN in\n!\n" +
+            "interface Port-channel1\n switchport trunk allowed vlan 10,20,99\n!\n" +
+            "interface Vlan10\n ip address 192.168.10.1 255.255.255.0\n ip access-group USER-IN in\n!\n" +
+            "interface Vlan99\n ip address 10.99.0.2 255.255.255.0\n!\n" +
+            "ip access-list extended USER-IN\n permit ip 192.168.10.0 0.0.0.255 any\n!\n" +
+            "access-list 10 permit 10.99.0.0 0.0.0.255\nline vty 0 4\n access-class 10 in\n!\nend\n";
+
+        /// <summary>A path in the test folder; the file is removed first.</summary>
+        public static string Path0(string name)
+        {
+            Directory.CreateDirectory(Dir);
+            string p = Path.Combine(Dir, name);
+            if (File.Exists(p)) File.Delete(p);
+            return p;
+        }
+
+        /// <summary>
+        /// Settings as on a first start (no Vega.ini), then the form shown on a file holding bytes,
+        /// with the editor focused as after the program's start.
+        /// </summary>
+        public static TestForm Open(byte[] bytes, string name)
+        {
+            if (File.Exists(Cfg.IniPath)) File.Delete(Cfg.IniPath);
+            Cfg.Load();
+            string p = Path0(name);
+            File.WriteAllBytes(p, bytes);
+            var f = new TestForm(p);
+            f.Show();
+            f.Ed.Focus();
+            Application.DoEvents();
+            return f;
+        }
+
+        public static TestForm Open(string text, string name = "t.cfg") { return Open(System.Text.Encoding.UTF8.GetBytes(text), name); }
+
+        /// <summary>
+        /// Answers the next modal dialog: a timer started before the key finds the newest open form
+        /// other than main and hands it to act on the dialog's own message loop.
+        /// </summary>
+        public static void Answer(Form main, Action<Form> act)
+        {
+            var t = new Timer { Interval = 150 };
+            t.Tick += delegate
+            {
+                Form dlg = null;
+                foreach (Form f in Application.OpenForms) if (f != main && f.Visible && f.Modal) dlg = f;
+                if (dlg == null) return;
+                t.Stop(); t.Dispose();
+                act(dlg);
+            };
+            t.Start();
+        }
+
+        /// <summary>Clicks the dialog button with that text.</summary>
+        public static void Click(Form dlg, string text)
+        {
+            foreach (Control c in dlg.Controls)
+                if (c is Button && c.Text == text) { ((Button)c).PerformClick(); return; }
+            throw new InvalidOperationException("no button " + text);
+        }
+
+        public static object Field(object o, string name)
+        {
+            return o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+        }
+
+        /// <summary>Raises a key on a control, as the keyboard would after the form's own keys.</summary>
+        public static void Key(Control c, Keys k)
+        {
+            typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { new KeyEventArgs(k) });
+        }
+    }
+}
