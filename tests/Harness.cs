@@ -22,6 +22,16 @@ namespace Ixvavex.Tests
             return null;
         }
 
+        /// <summary>A key as the keyboard gives it: the form's own keys first, then the editor's.</summary>
+        public void Type(Keys k) { if (!Press(k)) H.Key(Ed, k); }
+
+        /// <summary>Characters typed into the editor.</summary>
+        public void Chars(string s)
+        {
+            foreach (char c in s)
+                typeof(Control).GetMethod("OnKeyPress", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Ed, new object[] { new KeyPressEventArgs(c) });
+        }
+
         public EditorControl Ed { get { return Find<EditorControl>(); } }
         public string[] Lines { get { return Ed.Buf.Lines.ToArray(); } }
 
@@ -57,12 +67,12 @@ namespace Ixvavex.Tests
         }
 
         /// <summary>
-        /// Settings as on a first start (no Vega.ini), then the form shown on a file holding bytes,
+        /// Settings as on a first start in English, then the form shown on a file holding bytes,
         /// with the editor focused as after the program's start.
         /// </summary>
         public static TestForm Open(byte[] bytes, string name)
         {
-            if (File.Exists(Cfg.IniPath)) File.Delete(Cfg.IniPath);
+            File.WriteAllText(Cfg.IniPath, "[General]\r\nLanguage=en\r\n");
             Cfg.Load();
             string p = Path0(name);
             File.WriteAllBytes(p, bytes);
@@ -101,9 +111,31 @@ namespace Ixvavex.Tests
             throw new InvalidOperationException("no button " + text);
         }
 
+        /// <summary>The context menu the last command opened (Mono keeps every tool strip in a private list).</summary>
+        public static ContextMenuStrip Menu()
+        {
+            var all = (List<WeakReference>)typeof(ToolStripManager).GetField("toolstrips", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            ContextMenuStrip m = null;
+            foreach (WeakReference w in all)
+                if (w.Target is ContextMenuStrip && ((ContextMenuStrip)w.Target).Visible) m = (ContextMenuStrip)w.Target;
+            return m;
+        }
+
+        /// <summary>Clicks the last item of the open menu whose text holds text.</summary>
+        public static void Choose(string text)
+        {
+            ToolStripItem it = null;
+            foreach (ToolStripItem i in Menu().Items) if (i.Text.Contains(text)) it = i;
+            it.PerformClick();
+        }
+
         public static object Field(object o, string name)
         {
-            return o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+            for (Type t = o.GetType(); ; t = t.BaseType)
+            {
+                FieldInfo f = t.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance);
+                if (f != null) return f.GetValue(o);
+            }
         }
 
         /// <summary>Raises a key on a control, as the keyboard would after the form's own keys.</summary>
