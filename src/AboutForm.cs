@@ -274,6 +274,18 @@ namespace Ixvavex
                     FindForm().Close();
                 }
             }
+
+            protected override void Dispose(bool disposing)
+            {
+                // The fonts and images are the canvas's own, so they go with it.
+                if (disposing)
+                {
+                    f.Dispose(); fSmall.Dispose(); fTag.Dispose();
+                    if (logo != null) logo.Dispose();
+                    if (sis != null) sis.Dispose();
+                }
+                base.Dispose(disposing);
+            }
         }
     }
 }

@@ -467,7 +467,7 @@ namespace Ixvavex {
      int up = h > 0 ? HeaderOf(h - 1) : -1;
      h = up;
     }
-    if (h < 0 || h > 0 && BlockEnd(h) < Caret.Line) return false;
+    if (h < 0 || BlockEnd(h) < Caret.Line) return false;
     ToggleFold(h); return true;
    }
    // Unfolding applies only when the caret sits on a folded header line itself.

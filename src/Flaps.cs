@@ -103,7 +103,7 @@ namespace Ixvavex
                 if (p.Length == 0) continue;
                 return new LinkEvent
                 {
-                    Col = g.Index, Len = p.Length, Port = p, Key = Key(p),
+                    Col = g.Index + g.Value.IndexOf(p, StringComparison.Ordinal), Len = p.Length, Port = p, Key = Key(p),
                     Up = m.Groups["s"].Value.Equals("up", StringComparison.OrdinalIgnoreCase),
                     Proto = (i == ProtoPat)
                 };

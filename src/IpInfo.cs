@@ -38,7 +38,7 @@ namespace Ixvavex
         // first through on its tail.
         private static readonly System.Text.RegularExpressions.Regex Rx =
             new System.Text.RegularExpressions.Regex(
-                @"(?<![\w.])(\d{1,3})\.(\d{1,3})\.(\d{1,3})\.(\d{1,3})(?:/(\d{1,2}))?(?!\w|\.\d|/\d)",
+                @"(?<![\w.])([0-9]{1,3})\.([0-9]{1,3})\.([0-9]{1,3})\.([0-9]{1,3})(?:/([0-9]{1,2}))?(?!\w|\.\d|/\d)",
                 System.Text.RegularExpressions.RegexOptions.CultureInvariant);
 
         /// <summary>

@@ -9,6 +9,7 @@
  */
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
@@ -329,12 +330,16 @@ namespace Ixvavex
                 shifted = true;
                 // The font's line height plus 8, so a 17 px line gives a 25 px strip.
                 headH = TextRenderer.MeasureText("Ag", Font).Height + 8;
-                foreach (Control c in Controls) if (c.Dock == DockStyle.None) c.Top += headH;
+                // Undocked controls are held at the top left while the form grows, so a control
+                // anchored to the bottom or right is not moved a second time; the next loop gives
+                // each its anchor back.
+                var anchors = new Dictionary<Control, AnchorStyles>();
+                foreach (Control c in Controls) if (c.Dock == DockStyle.None) { anchors[c] = c.Anchor; c.Anchor = AnchorStyles.Top | AnchorStyles.Left; c.Top += headH; }
                 // The client area grows by the header plus 1 px in height and by 2 px in width,
                 // and the next loop moves undocked controls right by 1, matching the 1 px frame
                 // OnPaint draws; docked controls are left as they are.
                 ClientSize = new Size(ClientSize.Width + 2, ClientSize.Height + headH + 1);
-                foreach (Control c in Controls) if (c.Dock == DockStyle.None) c.Left += 1;
+                foreach (Control c in Controls) if (c.Dock == DockStyle.None) { c.Left += 1; c.Anchor = anchors[c]; }
                 // Recentred on the owner here because the form size just changed.
                 if (Owner != null && StartPosition == FormStartPosition.CenterParent)
                 {

@@ -189,9 +189,10 @@ namespace Ixvavex
                 case Keys.Control | Keys.C:
                     {
                         var vals = m.Column(c);
-                        // Values are joined with CRLF. Nothing is set for an empty column, and
-                        // clipboard exceptions are swallowed.
-                        try { if (vals.Count > 0) Clipboard.SetText(string.Join("\r\n", vals)); } catch { }
+                        // Values are joined with CRLF. Nothing is set for an empty column, and a
+                        // clipboard that can't be written is reported instead of the copy.
+                        try { if (vals.Count > 0) Clipboard.SetText(string.Join("\r\n", vals)); }
+                        catch { Say(L.T("クリップボードに書き込めませんでした", "Couldn't write to the clipboard"), Theme.Err); return true; }
                         Say(L.F("列「{0}」の {1} 行をコピーしました", "Copied {1} rows of column \"{0}\"", m.Title(c), vals.Count), Theme.Ok);
                         return true;
                     }

@@ -322,12 +322,12 @@ namespace Ixvavex {
 		}
 
 		void DetectHead() {
-			// underline within the first few rows
+			// the first underline within the first few rows
 			DetectedHead = 0;
 			int n = Math.Min(Rows.Count, 6);
 			bool seen = false;
 			for (int i = 0; i < n; i++) {
-				if (Rows[i].Sep && seen) DetectedHead = i + 1;
+				if (Rows[i].Sep && seen) { DetectedHead = i + 1; break; }
 				if (!Rows[i].Sep && !Rows[i].Blank) seen = true;
 			}
 			// Fallback: a first text row without digits is the header when at least half the later

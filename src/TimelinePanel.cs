@@ -60,9 +60,9 @@ namespace Ixvavex
 			scan = s;
 			match = m;
 			// s must be non-null here. A zoom is kept only while it still fits the new data, with
-			// `to` allowed up to one second (10,000,000 ticks) past Max; otherwise the full range
-			// is shown.
-			if ( !zoomed || scan.Stamped == 0 || from < scan.Min || to > scan.Max + 10000000L ) {
+			// `from` allowed below Min within its first bar, as Rebuild aligns it, and `to` up to
+			// one second (10,000,000 ticks) past Max; otherwise the full range is shown.
+			if ( !zoomed || scan.Stamped == 0 || from + step <= scan.Min || to > scan.Max + 10000000L ) {
 				zoomed = false;
 				from = scan.Min;
 				to = scan.Max;
@@ -206,10 +206,10 @@ namespace Ixvavex
 			int a = Math.Min ( dragA, dragB ), b = Math.Max ( dragA, dragB );
 			dragA = dragB = -1;
 			// Spanning three or more bars zooms. For a=4 and b=6, the range becomes from+4*step to
-			// from+7*step-1, and Rebuild then re-aligns it.
+			// from+7*step-1, cut to Min and Max, and Rebuild then re-aligns it.
 			if ( b - a >= 2 ) {
 				// round the range outward to whole bars
-				long nf = from + a * step, nt = from + ( b + 1 ) * step - 1;
+				long nf = Math.Max ( scan.Min, from + a * step ), nt = Math.Min ( scan.Max, from + ( b + 1 ) * step - 1 );
 				from = nf;
 				to = nt;
 				zoomed = true;

@@ -34,7 +34,7 @@ namespace Ixvavex
 		// Pager prompts such as "-- More --", "--More--(96%)--" or
 		// "-- More --, next page: ... Control-C", with the blanks around them.
 		static readonly Regex More=new Regex(
-			@"\s*-{1,2} ?(?:More|MORE)(?: ?\(\d+%\))? ?-{1,2}(?:\s*,?\s*next page:(?:[^\r\n]*?Control-C|[^\r\n]*))?\s*",
+			@"\s*-{1,2} ?(?:More|MORE)(?: ?\(\d+%\))? ?-{1,2}(?: ?\(\d+%\) ?-{1,2})?(?:\s*,?\s*next page:(?:[^\r\n]*?Control-C|[^\r\n]*))?\s*",
 			RegexOptions.CultureInvariant);
 
 		// Returns the line as it should look.

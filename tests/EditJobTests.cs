@@ -126,7 +126,7 @@ namespace Ixvavex.Tests
         [Fact]
         public void FindMatchesAddressesInsideANetworkAMacInAnyNotationAndReportsBadRegex()
         {
-            using (var f = H.Open(H.Config))
+            using (var f = H.Open(H.Config + "remark \uff11\uff10.\uff19\uff19.\uff10.\uff19\n"))
             {
                 f.Press(Keys.Control | Keys.F);
                 var find = f.Find<FindPanel>();

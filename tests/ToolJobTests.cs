@@ -44,6 +44,9 @@ namespace Ixvavex.Tests
             Assert.Equal(1, m.Head);
             Assert.True(m.DeleteCol(1));
             Assert.Equal("Port      Status       Vlan\nGi1/0/1   connected    trunk\nGi1/0/2   notconnect   10", m.ToText());
+
+            var boxed = TableModel.Parse(new List<string> { "+---------+------+", "| Port    | Vlan |", "+---------+------+", "| Gi1/0/1 | 10   |", "+---------+------+" });
+            Assert.Equal(3, boxed.Head);
         }
 
         [Fact]
@@ -147,7 +150,7 @@ namespace Ixvavex.Tests
         {
             string capture = "sw1#show int status\nPort      Status   \u001b[7m\n" +
                              " --More-- \b\b\b\b\b\b\b\b\b\b          \b\b\b\b\b\b\b\b\b\bGi1/0/4   disabled   \n" +
-                             "\u001b[7m--More--\u001b[m\nsw1#";
+                             "\u001b[7m--More--\u001b[m\n--More--(96%)--\nsw1#";
             using (var f = H.Open(capture))
             {
                 H.Answer(f, d => H.Click(d, "Yes"));
@@ -195,6 +198,23 @@ namespace Ixvavex.Tests
             Assert.Equal(3, Cfg.ThemeMode);
             Assert.Equal(Color.FromArgb(255, 0, 0).ToArgb(), Theme.Accent.ToArgb());
             Assert.True(Theme.IsLight);
+        }
+
+        class AnchoredDialog : IxvavexDialog
+        {
+            public readonly Button Ok = new Button { Bounds = new Rectangle(200, 160, 80, 28), Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
+            public AnchoredDialog() { ClientSize = new Size(300, 200); Controls.Add(Ok); }
+        }
+
+        [Fact]
+        public void DialogsKeepEdgeAnchoredButtonsInPlaceUnderTheHeader()
+        {
+            using (var d = new AnchoredDialog())
+            {
+                d.Show();
+                Assert.Equal(13, d.ClientSize.Height - d.Ok.Bottom);
+                Assert.Equal(21, d.ClientSize.Width - d.Ok.Right);
+            }
         }
 
         [Fact]
