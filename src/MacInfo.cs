@@ -122,7 +122,7 @@ namespace Ixvavex
 		// Rewrites the addresses touching [from,to) in the given style, or in
 		// the next style after each one's own when style<0. count grows by the
 		// number converted; nextStyle gets the first style used if still <0.
-		public static string Convert3(string line, int from, int to, int style, ref int count, ref int nextStyle)
+		public static string Rewrite(string line, int from, int to, int style, ref int count, ref int nextStyle)
 		{
 			List<Tok> toks=Find(line);
 			// With no tokens, the same string instance is returned.

@@ -507,7 +507,7 @@ namespace Ixvavex
 			TextRenderer.DrawText(g, text2, uiFont, new Rectangle(10, 0, Math.Max(0, x - 4), bar.Height), col2, fl | (message != null || hit != null ? TextFormatFlags.EndEllipsis : TextFormatFlags.PathEllipsis));
 		}
 
-		private ContextMenuStrip Menu0() { return Menus.New(uiFont); }
+		private ContextMenuStrip NewMenu() { return Menus.New(uiFont); }
 
 		/// <summary>
 		/// The top half reloads the saved file in the chosen code page after the discard prompt and
@@ -516,7 +516,7 @@ namespace Ixvavex
 		/// </summary>
 		private void EncMenu(Point at)
 		{
-			var m = Menu0();
+			var m = NewMenu();
 			Menus.Head(m, L.T("この文字コードで読み直す", "Reopen with encoding"));
 			foreach (int cp in DocFile.CodePages)
 			{
@@ -548,7 +548,7 @@ namespace Ixvavex
 
 		private void EolMenu(Point at)
 		{
-			var m = Menu0();
+			var m = NewMenu();
 			Menus.Head(m, L.T("保存するときの改行コード", "Line endings when saving"));
 			foreach (var e in new string[][] { new string[]{"CRLF（Windows）", "\r\n"}, new string[]{"LF（Unix / macOS）", "\n"}, new string[]{"CR", "\r"} })
 			{
@@ -566,7 +566,7 @@ namespace Ixvavex
 		/// </summary>
 		private void TabMenu(Point at)
 		{
-			var m = Menu0();
+			var m = NewMenu();
 			Menus.Head(m, L.T("タブの幅", "Tab width"));
 			foreach (int t in new int[] { 2, 4, 8 })
 			{
@@ -716,7 +716,7 @@ namespace Ixvavex
 			// With a selection, keys 1 to 3 pick a style and copy every selected MAC in that
 			// style, one per line; without one, the caret's MAC offers its copy choices, each
 			// copying c[1].
-			var m = Menu0();
+			var m = NewMenu();
 			if (ed.HasSel)
 			{
 				// 範囲に MAC があれば、選んだ範囲の分をその書き方で 1 行に 1 つずつ
@@ -754,7 +754,7 @@ namespace Ixvavex
 			// With a selection, keys 1 to 4 copy every selected IP in one form built by IpForm,
 			// whose k matches the position in names; without one, the choices come from
 			// IpInfo.CopyChoices at the caret.
-			var m = Menu0();
+			var m = NewMenu();
 			if (ed.HasSel)
 			{
 				List<IpInfo.Net> list = SelIps();
@@ -795,7 +795,7 @@ namespace Ixvavex
 		{
 			// Runs in two passes. The first finds the first MAC that touches the caret or overlaps
 			// the selection and sets the target style to that token's style + 1 mod 3, so repeated
-			// use cycles through the three styles. The second rebuilds each line through Convert3.
+			// use cycles through the three styles. The second rebuilds each line through Rewrite.
 			bool sel = ed.HasSel;
 			Pos a0 = ed.SelStart, b0 = ed.SelEnd;
 			int l1 = a0.Line, l2 = (sel && b0.Col == 0 && b0.Line > a0.Line) ? b0.Line - 1 : b0.Line;
@@ -828,8 +828,8 @@ namespace Ixvavex
 					foreach (MacInfo.Tok t in MacInfo.Find(lines[ln]))
 						if (ed.Caret.Col >= t.Start && ed.Caret.Col <= t.Start + t.Length) { a = t.Start; b = t.Start + 1; caRel = t.Start; caOff = MacInfo.Format(t.Value, from).Length; break; }
 				}
-				// Convert3 adds the number of tokens it rewrote to count, through ref.
-				sb.Append(MacInfo.Convert3(lines[ln], a, b, from, ref count, ref outCol));
+				// Rewrite adds the number of tokens it rewrote to count, through ref.
+				sb.Append(MacInfo.Rewrite(lines[ln], a, b, from, ref count, ref outCol));
 			}
 			// Nothing rewritten means no edit and no message.
 			if (count == 0) return;
@@ -1166,7 +1166,7 @@ namespace Ixvavex
 		{
 			// Mirrors the main commands with their shortcut labels, for mouse users on the status
 			// bar.
-			var m = Menu0();
+			var m = NewMenu();
 			Menus.Add(m, L.T("目次", "Outline"), ToggleOutline, outline.Visible, "Ctrl+B");
 			Menus.Add(m, L.T("ログの時間軸", "Log timeline"), ToggleTimeline, timeline.Visible, "Ctrl+L");
 			Menus.Add(m, L.T("リンクの上げ下げ", "Link up / down"), ToggleFlaps, refs.Visible && flapMode, "Ctrl+K");
@@ -1311,7 +1311,7 @@ namespace Ixvavex
 		/// </summary>
 		private ContextMenuStrip EditMenu(Point? at)
 		{
-			var m = Menu0();
+			var m = NewMenu();
 			if (at != null)
 			{
 				// IP／MAC アドレスの上で右クリックしたら、そのまま別の形でコピーできるようにする（本文は変えない）

@@ -81,20 +81,20 @@ namespace Ixvavex
         {
             title = t;
             rows = list;
-            // Height is set before ShowSel0 because RowsVis reads it; between 2 and MaxRows rows,
+            // Height is set before ShowSel because RowsVis reads it; between 2 and MaxRows rows,
             // e.g. 20 rows with rowH 21, headH 25 give 25+189+2=216.
             Height = headH + rowH * Math.Max(2, Math.Min(MaxRows, rows.Count)) + 2;
             sel = rows.FindIndex(delegate(ResultRow r) { return r.Line == keepLine; });
             if (sel < 0 && rows.Count > 0) sel = 0;
             scroll = 0;
-            ShowSel0();
+            ShowSel();
             Invalidate();
         }
         /// <summary>
         /// Scrolls by the least amount that brings sel into view, then clamps; with sel -1 the
         /// result is 0.
         /// </summary>
-        void ShowSel0()
+        void ShowSel()
         {
             if (sel < scroll) scroll = Math.Max(0, sel);
             else if (sel >= scroll + RowsVis) scroll = sel - RowsVis + 1;
@@ -113,7 +113,7 @@ namespace Ixvavex
             // row; adding Count keeps a step of -1 from row 0 non-negative, e.g. 5 rows, sel 0, d
             // -1 gives 4.
             sel = (((sel < 0) ? (d > 0 ? -1 : 0) : sel) + d + rows.Count) % rows.Count;
-            ShowSel0();
+            ShowSel();
             Invalidate();
             // Raised even when a one-row list leaves the selection unchanged.
             if (Pick != null) Pick(rows[sel], go);
@@ -159,7 +159,7 @@ namespace Ixvavex
             e.Handled = true;
             if (sel != before)
             {
-                ShowSel0();
+                ShowSel();
                 Invalidate();
                 if (Pick != null) Pick(rows[sel], false);
             }

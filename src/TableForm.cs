@@ -1,7 +1,7 @@
 /*
  * Shows a table model in a dialog and lets the user edit it with key commands before applying or
  * cancelling. TableForm owns the TableModel and an undo stack of model snapshots, and handles
- * every command key itself. After each change it calls UpdateInfo, which calls grid.Refresh0 to
+ * every command key itself. After each change it calls UpdateInfo, which calls grid.Rebuild to
  * rebuild the grid's row list and column widths. TableGrid is an owner-drawn control that paints
  * only the visible rows and columns, and tracks the selected column, current row, first visible
  * row and horizontal pixel offset. The sort arrow state lives on the grid but only the form sets
@@ -20,7 +20,7 @@ namespace Ixvavex
     class TableForm : IxvavexDialog
     {
         /// <summary>
-        /// Shared with the grid, so every edit made here is seen by the grid on its next Refresh0.
+        /// Shared with the grid, so every edit made here is seen by the grid on its next Rebuild.
         /// </summary>
         private readonly TableModel m;
         private readonly TableGrid grid;
@@ -92,7 +92,7 @@ namespace Ixvavex
             int rows = m.Data.Count(r => !r.Sep && !r.Blank);
             info.Text = TableModel.KindName(m.Kind) + L.F("　{0} 行 × {1} 列", "  {0} rows x {1} columns", rows, m.Cols)
                 + (m.Head > 0 ? L.F("　（見出し {0} 行）", "  ({0} header rows)", m.Head) : L.T("　（見出しなし）", "  (no header)"));
-            grid.Refresh0();
+            grid.Rebuild();
         }
 
         void Say(string s, Color c) { status.Text = s; status.ForeColor = c; }
@@ -307,7 +307,7 @@ namespace Ixvavex
         private readonly TableModel m;
         private readonly Font font, uiFont;
         /// <summary>
-        /// Pixel width of each column, rebuilt by Refresh0.
+        /// Pixel width of each column, set by Rebuild.
         /// </summary>
         private int[] colPx = new int[0];
         /// <summary>
@@ -337,11 +337,11 @@ namespace Ixvavex
             cellW = Math.Max(1, TextRenderer.MeasureText("0000000000", f, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.NoPadding).Width / 10);
             rowH = f.Height + 6;
             headH = ui.Height + 12;
-            Refresh0();
+            Rebuild();
         }
 
         /// <summary>Rebuild the visible rows and column widths (after edits).</summary>
-        public void Refresh0()
+        public void Rebuild()
         {
             view = m.Data.Where(r => !r.Sep).ToList();
             colPx = new int[m.Cols];
@@ -353,7 +353,7 @@ namespace Ixvavex
                 foreach (var r in view)
                 {
                     if (c < r.Cells.Length) w = Math.Max(w, TableModel.DW(r.Cells[c]));
-                    // Only the first 5000 rows are measured, so Refresh0 stays cheap on big
+                    // Only the first 5000 rows are measured, so Rebuild stays cheap on big
                     // tables.
                     if (++n > 5000) break;
                 }

@@ -21,7 +21,7 @@ namespace Ixvavex
     internal class TextBuffer
     {
         /// <summary>
-        /// Never empty: the split in SetAll yields at least one element, and Raw0 only removes
+        /// Never empty: the split in SetAll yields at least one element, and Splice only removes
         /// lines it replaces, so End and Clamp can always index the last line.
         /// </summary>
         public List<string> Lines = new List<string> { "" };
@@ -125,13 +125,13 @@ namespace Ixvavex
             // Edited receives the first line touched, the number of extra lines the old range
             // spanned and the number the new text spans; a replace inside one line reports (line,
             // 0, 0).
-            Pos r = Raw0(a, b, text);
+            Pos r = Splice(a, b, text);
             if (Edited != null) Edited(a.Line, b.Line - a.Line, r.Line - a.Line);
             return r;
         }
 
         // a〜b（a ≤ b）以外は触らずに text へ置き換え、挿入した text 末尾の位置を返す
-        Pos Raw0(Pos a, Pos b, string text)
+        Pos Splice(Pos a, Pos b, string text)
         {
             // The text before a and after b survives and is glued around the new text.
             string head = Lines[a.Line].Substring(0, a.Col);

@@ -38,7 +38,7 @@ namespace Ixvavex.Tests
                 Assert.Equal("機器の設定メモ", f.Lines[0]);
                 Assert.Equal("EUC-JP", ((DocFile)H.Field(f, "doc")).EncLabel);
 
-                string bin = H.Path0("x.bin");
+                string bin = H.TestPath("x.bin");
                 File.WriteAllBytes(bin, new byte[] { 0x41, 0x00, 0x42 });
                 string said = null;
                 H.Answer(f, d => { said = d.Controls.OfType<Label>().First().Text; H.Click(d, "OK"); });
@@ -47,7 +47,7 @@ namespace Ixvavex.Tests
                 Assert.Equal("機器の設定メモ", f.Lines[0]);
                 Assert.Equal("memo.txt - Vega", f.Text);
 
-                string mixed = H.Path0("mixed.txt");
+                string mixed = H.TestPath("mixed.txt");
                 File.WriteAllText(mixed, "a\r\nb\r\nc\nd");
                 Drop(f, mixed);
                 Assert.Equal(new[] { "a", "b", "c", "d" }, f.Lines);

@@ -58,7 +58,7 @@ namespace Ixvavex.Tests
             "access-list 10 permit 10.99.0.0 0.0.0.255\nline vty 0 4\n access-class 10 in\n!\nend\n";
 
         /// <summary>A path in the test folder; the file is removed first.</summary>
-        public static string Path0(string name)
+        public static string TestPath(string name)
         {
             Directory.CreateDirectory(Dir);
             string p = Path.Combine(Dir, name);
@@ -74,7 +74,7 @@ namespace Ixvavex.Tests
         {
             File.WriteAllText(Cfg.IniPath, "[General]\r\nLanguage=en\r\n");
             Cfg.Load();
-            string p = Path0(name);
+            string p = TestPath(name);
             File.WriteAllBytes(p, bytes);
             var f = new TestForm(p);
             f.Show();

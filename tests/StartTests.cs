@@ -15,7 +15,7 @@ namespace Ixvavex.Tests
                 Assert.Equal(new[] { "hostname sw1", "!", "end" }, f.Lines);
                 Assert.Equal("sw.cfg - Vega", f.Text);
             }
-            using (var f = new TestForm(H.Path0("new.cfg")))
+            using (var f = new TestForm(H.TestPath("new.cfg")))
             {
                 Assert.Equal(new[] { "" }, f.Lines);
                 Assert.Equal("new.cfg - Vega", f.Text);
@@ -32,7 +32,7 @@ namespace Ixvavex.Tests
             string text = "スイッチの設定メモ" + eol + "ポート Gi1/0/2 を止める予定" + eol + "end";
             Encoding enc = cp == 65001 ? new UTF8Encoding(bom) : Encoding.GetEncoding(cp);
             byte[] bytes = (bom ? enc.GetPreamble() : new byte[0]).Concat(enc.GetBytes(text)).ToArray();
-            string p = H.Path0("enc.txt");
+            string p = H.TestPath("enc.txt");
             File.WriteAllBytes(p, bytes);
 
             DocFile d; bool bin;
@@ -48,7 +48,7 @@ namespace Ixvavex.Tests
         [Fact]
         public void BinaryFilesAreRefused()
         {
-            string p = H.Path0("x.bin");
+            string p = H.TestPath("x.bin");
             File.WriteAllBytes(p, new byte[] { 0x4D, 0x5A, 0x90, 0x00, 0x03, 0x00, 0x41, 0x42 });
             DocFile d; bool bin;
             Assert.Null(DocFile.Load(p, null, out d, out bin));

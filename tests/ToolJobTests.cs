@@ -191,7 +191,7 @@ namespace Ixvavex.Tests
                 Assert.Equal(2, preview);
                 Assert.Equal(8, f.Ed.TabSize);
             }
-            string p = H.Path0("red.nushtheme");
+            string p = H.TestPath("red.nushtheme");
             File.WriteAllText(p, "[Theme]\nBase=Light\n[Colors]\nAccent=FF0000\n");
             Cfg.SetTheme(3, Ini.Load(p), "red");
             Cfg.ApplyTheme();
