@@ -71,7 +71,7 @@ namespace Ixvavex
             /// developer logo.
             /// </summary>
             private readonly Bitmap logo    = Res("about-logo.png");
-            private readonly Bitmap sis     = Res("about-alsalor.png");
+            private readonly Bitmap devLogo = Res("about-alsalor.png");
 
             public Canvas(Font baseFont)
             {
@@ -183,10 +183,10 @@ namespace Ixvavex
 
                 y += S(22);
                 // Developer logo, slightly faded.
-                if (sis != null)
+                if (devLogo != null)
                 {
                     // The height is fixed at S(24) and the width follows the image's aspect ratio.
-                    int sh = S(24), sw = (int)Math.Round(sis.Width * (double)sh / sis.Height);
+                    int sh = S(24), sw = (int)Math.Round(devLogo.Width * (double)sh / devLogo.Height);
                     using (System.Drawing.Imaging.ImageAttributes ia =
                         new System.Drawing.Imaging.ImageAttributes())
                     {
@@ -195,8 +195,8 @@ namespace Ixvavex
                         // Matrix33 scales the alpha channel, so the logo is drawn at 82% opacity.
                         cm.Matrix33 = 0.82f;
                         ia.SetColorMatrix(cm);
-                        g.DrawImage(sis, new Rectangle(W / 2 - sw / 2, y, sw, sh),
-                            0, 0, sis.Width, sis.Height, GraphicsUnit.Pixel, ia);
+                        g.DrawImage(devLogo, new Rectangle(W / 2 - sw / 2, y, sw, sh),
+                            0, 0, devLogo.Width, devLogo.Height, GraphicsUnit.Pixel, ia);
                     }
                     // y moves past the logo only when the logo exists, so without it the link
                     // moves up.
@@ -282,7 +282,7 @@ namespace Ixvavex
                 {
                     f.Dispose(); fSmall.Dispose(); fTag.Dispose();
                     if (logo != null) logo.Dispose();
-                    if (sis != null) sis.Dispose();
+                    if (devLogo != null) devLogo.Dispose();
                 }
                 base.Dispose(disposing);
             }

@@ -168,8 +168,8 @@ namespace Ixvavex
             {
                 Own.Set("Theme", "Name", string.IsNullOrEmpty(name) ? "theme" : name);
                 // Base defaults to Dark; only Light, in any case, selects Light.
-                bool lght = string.Equals((file.Get("Theme", "Base", "Dark") ?? "").Trim(), "Light", StringComparison.OrdinalIgnoreCase);
-                Own.Set("Colors", "Theme", lght ? "Light" : "Dark");
+                bool light = string.Equals((file.Get("Theme", "Base", "Dark") ?? "").Trim(), "Light", StringComparison.OrdinalIgnoreCase);
+                Own.Set("Colors", "Theme", light ? "Light" : "Dark");
                 Dictionary<string, string> c;
                 if (file.Data.TryGetValue("Colors", out c))
                     foreach (string[] role in Theme.Items)

@@ -115,8 +115,8 @@ namespace Ixvavex {
   IntPtr hNumFont = IntPtr.Zero;                    // 行番号用 HFONT
   int numAsc, txtAsc;                               // アセント（行番号と本文のベースラインを揃える）
   /// <summary>
-  /// top counts display rows, which differ from buffer lines whenever lay is true; hs counts cells
-  /// and stays 0 while wrapping.
+  /// top counts display rows, which differ from buffer lines whenever UseLayout is true; hs counts
+  /// cells and stays 0 while wrapping.
   /// </summary>
   int top, hs;                                      // 先頭表示行（表示行）／水平オフセット（マス）
   readonly Timer blink = new Timer { Interval = 530 };
@@ -348,7 +348,7 @@ namespace Ixvavex {
   /// <summary>
   /// When false, display rows equal buffer lines and the lineRow table is neither built nor read.
   /// </summary>
-  bool lay { get { return wrap || folds.Count > 0; } }
+  bool UseLayout { get { return wrap || folds.Count > 0; } }
 
   // ---------- 見出し（インデントで決まる入れ子） ----------
   void EnsureOutline() {
@@ -416,14 +416,14 @@ namespace Ixvavex {
    // The buffer line at the top of the view is read through the old layout before the change. When
    // no valid layout exists it becomes -1 and top is left as it is after the change.
    int topLine = top;
-   if (lay) {
+   if (UseLayout) {
     if (lineRow.Length > 1 && layoutVer >= 0) { int s; topLine = OldLineAtRow(top, out s); } else topLine = -1;
    }
    change();
    // Discarding lineRow forces Layout to rebuild with the new fold set before the old top line is
    // mapped back to a row.
    foldVer++; layoutVer = -1; lineRow = new int[0];
-   if (topLine >= 0) top = lay ? RowOf(topLine) : Math.Min(topLine, Buf.Lines.Count - 1);
+   if (topLine >= 0) top = UseLayout ? RowOf(topLine) : Math.Min(topLine, Buf.Lines.Count - 1);
    HideTip(); Invalidate();
   }
   bool Hidden(int ln) {
@@ -431,7 +431,7 @@ namespace Ixvavex {
    Layout();
    // Layout is called first so lineRow reflects the current folds; a folded header itself keeps
    // its rows and is not hidden.
-   return lay && ln >= 0 && ln + 1 < lineRow.Length && lineRow[ln + 1] == lineRow[ln];
+   return UseLayout && ln >= 0 && ln + 1 < lineRow.Length && lineRow[ln + 1] == lineRow[ln];
   }
   /// <summary>カーソル行が畳まれていたら開く（検索やジャンプで現れた行を見えるようにする）</summary>
   void ShowCaretLine() {
@@ -527,7 +527,7 @@ namespace Ixvavex {
 
   // ---------- 表示行レイアウト（折り返し＋見出し折り畳み） ----------
   void Layout() {
-   if (!lay) return;
+   if (!UseLayout) return;
    EnsureOutline();
    int wc = wrap ? WrapCells : 0;
    int n = Buf.Lines.Count;
@@ -588,13 +588,13 @@ namespace Ixvavex {
   }
 
   // ---------- 座標変換（表示行⇔位置） ----------
-  int TotalRows { get { if (!lay) return Buf.Lines.Count; Layout(); return totalRows; } }
+  int TotalRows { get { if (!UseLayout) return Buf.Lines.Count; Layout(); return totalRows; } }
   int RowOf(int line) {
-   if (!lay) return line;
+   if (!UseLayout) return line;
    Layout(); return lineRow[Math.Max(0, Math.Min(line, Buf.Lines.Count - 1))];
   }
   int LineAtRow(int row, out int sub) {
-   if (!lay) { sub = 0; return Math.Max(0, Math.Min(row, Buf.Lines.Count - 1)); }
+   if (!UseLayout) { sub = 0; return Math.Max(0, Math.Min(row, Buf.Lines.Count - 1)); }
    Layout();
    return OldLineAtRow(row, out sub);
   }
@@ -606,7 +606,7 @@ namespace Ixvavex {
    for (int i = c0; i < col; i++) x += W(s, i, x); return x; }
   void Locate(Pos p, out int row, out int x) {  // 論理位置 → 表示行・表示マス（x は横スクロール前の原点）
    string s = Buf.Lines[p.Line];
-   if (!lay) { row = p.Line; x = CellsTo(s, p.Col); return; }
+   if (!UseLayout) { row = p.Line; x = CellsTo(s, p.Col); return; }
    Layout();
    List<int> b = Breaks(s, WrapCells);
    int k = b.Count - 1;  // 行末＝最後の折り返し断片の末尾
@@ -615,7 +615,7 @@ namespace Ixvavex {
   }
   Pos PosAtRow(int row, double cx, bool round) {   // 表示マス cx は横スクロール前の原点
    int sub; int ln = LineAtRow(row, out sub); string s = Buf.Lines[ln];
-   if (!lay) return new Pos(ln, ColAt(s, cx, round));
+   if (!UseLayout) return new Pos(ln, ColAt(s, cx, round));
    List<int> b = Breaks(s, WrapCells);
    sub = Math.Min(sub, b.Count - 1);
    int c0 = b[sub], c1 = sub + 1 < b.Count ? b[sub + 1] : s.Length, x = 0;
@@ -1106,18 +1106,18 @@ namespace Ixvavex {
    Pos a = SelStart, b = SelEnd; bool hasSel = HasSel;
    // 可視行の断片（一度だけ計算して背景と文字の両方で使う）
    if (vLn.Length < rows) { vLn = new int[rows]; vC0 = new int[rows]; vC1 = new int[rows]; vLast = new bool[rows]; }
-   // ln2 and total start at the line and fragment of the top row; total is then reused as the
-   // fragment index within each line.
-   int cnt = 0, tot = TotalRows, total, ln2 = LineAtRow(top, out total), wcw = WrapCells;
+   // ln2 and sub start at the line and fragment of the top row; sub then counts the fragments
+   // within each line.
+   int cnt = 0, tot = TotalRows, sub, ln2 = LineAtRow(top, out sub), wcw = WrapCells;
    while (cnt < rows && top + cnt < tot && ln2 < Buf.Lines.Count) {
     string s = Buf.Lines[ln2];
     List<int> cols = Breaks(s, wcw);
-    for (; total < cols.Count && cnt < rows; total++, cnt++) {
-     vLn[cnt] = ln2; vC0[cnt] = cols[total];
-     vC1[cnt] = total + 1 < cols.Count ? cols[total + 1] : s.Length;
-     vLast[cnt] = total == cols.Count - 1;
+    for (; sub < cols.Count && cnt < rows; sub++, cnt++) {
+     vLn[cnt] = ln2; vC0[cnt] = cols[sub];
+     vC1[cnt] = sub + 1 < cols.Count ? cols[sub + 1] : s.Length;
+     vLast[cnt] = sub == cols.Count - 1;
     }
-    ln2++; total = 0;
+    ln2++; sub = 0;
     // Lines hidden by folds are skipped, so the next row comes from the next visible line.
     if (folds.Count > 0) while (ln2 < Buf.Lines.Count && Hidden(ln2)) ln2++;
    }

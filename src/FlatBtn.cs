@@ -1,7 +1,8 @@
 /*
  * Provides a double-buffered panel and a flat button whose colours come from the current theme.
- * The button recomputes its colours in Paintit at construction, on every On change and on Restyle.
- * With Toggle set, a click flips On before the Click handlers run, so they see the new state.
+ * The button recomputes its colours in ApplyColors at construction, on every On change and on
+ * Restyle. With Toggle set, a click flips On before the Click handlers run, so they see the new
+ * state.
  */
 using System;
 using System.Drawing;
@@ -37,19 +38,19 @@ namespace Ixvavex
             UseMnemonic = false;
             // The size is the text width plus 22 by the font height plus 10.
             Size = new Size(Ui.TW(text, f) + 22, f.Height + 10);
-            Paintit();
+            ApplyColors();
         }
 
         public bool On
         {
             get { return on; }
-            set { on = value; Paintit(); }
+            set { on = value; ApplyColors(); }
         }
 
         /// Re-apply colors after a theme switch.
-        public void Restyle() { Paintit(); }
+        public void Restyle() { ApplyColors(); }
 
-        private void Paintit()
+        private void ApplyColors()
         {
             // When on, the background sits 28% of the way from BgLog toward Accent.
             BackColor = on ? Mix(Theme.BgLog, Theme.Accent, 0.28) : Theme.Bg;

@@ -63,7 +63,7 @@ namespace Ixvavex
 		/// Every buffer change calls Stop then Start, so the tick fires 250 ms after the last edit,
 		/// and the tick stops the timer so each pause gives one refresh.
 		/// </summary>
-		private readonly Timer            outlineTimer = new Timer { Interval = 250 }; // 入力が止まってから作り直す
+		private readonly Timer            refreshTimer = new Timer { Interval = 250 }; // 入力が止まってから作り直す
 
 		/// <summary>
 		/// Never null: it is replaced by a fresh DocFile for new or missing files and by the loaded
@@ -244,9 +244,9 @@ namespace Ixvavex
 			// according to flapMode, and passes false so focus stays in the editor. refs and
 			// timeline are assigned further down, which is fine because ticks come only after
 			// construction.
-			outlineTimer.Tick += delegate
+			refreshTimer.Tick += delegate
 			{
-				outlineTimer.Stop();
+				refreshTimer.Stop();
 				if (outline.Visible) RefreshOutline();
 				if (refs.Visible) { if (flapMode) RunFlaps(false); else RunRefs(false); }
 				if (timeline.Visible) RefreshTimeline();
@@ -308,7 +308,7 @@ namespace Ixvavex
 			{
 				UpdateTitle();
 				if (finder != null && find.Visible) countDirty = true; // 件数は次に探すときに数え直す
-				if (outline.Visible || refs.Visible || timeline.Visible || markers.Count > 0) { outlineTimer.Stop(); outlineTimer.Start(); }
+				if (outline.Visible || refs.Visible || timeline.Visible || markers.Count > 0) { refreshTimer.Stop(); refreshTimer.Start(); }
 			};
 			ed.Zoom    += ZoomBy;
 			ed.TipFont  = uiFont;
@@ -500,11 +500,11 @@ namespace Ixvavex
 				try { hit = IpInfo.At(ed.Buf.Lines[ed.Caret.Line], ed.Caret.Col) ?? MacInfo.At(ed.Buf.Lines[ed.Caret.Line], ed.Caret.Col); }
 				catch { }
 			}
-			string text2 = message ?? (hit != null ? hit.Summary : (doc.Path ?? L.T("無題（まだ保存していません）", "Untitled (not saved yet)")));
-			Color col2   = message != null ? msgColor : (hit != null ? Theme.Accent : (Dirty ? Theme.HeaderAct : Theme.Header));
+			string info      = message ?? (hit != null ? hit.Summary : (doc.Path ?? L.T("無題（まだ保存していません）", "Untitled (not saved yet)")));
+			Color  infoColor = message != null ? msgColor : (hit != null ? Theme.Accent : (Dirty ? Theme.HeaderAct : Theme.Header));
 			// Messages and address summaries are cut at the end, while a file path uses
 			// PathEllipsis so its middle is shortened and the file name stays visible.
-			TextRenderer.DrawText(g, text2, uiFont, new Rectangle(10, 0, Math.Max(0, x - 4), bar.Height), col2, fl | (message != null || hit != null ? TextFormatFlags.EndEllipsis : TextFormatFlags.PathEllipsis));
+			TextRenderer.DrawText(g, info, uiFont, new Rectangle(10, 0, Math.Max(0, x - 4), bar.Height), infoColor, fl | (message != null || hit != null ? TextFormatFlags.EndEllipsis : TextFormatFlags.PathEllipsis));
 		}
 
 		private ContextMenuStrip NewMenu() { return Menus.New(uiFont); }

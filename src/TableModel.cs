@@ -519,8 +519,8 @@ namespace Ixvavex {
 					// turns a 20-dash rule into 24 dashes. Leading whitespace is kept.
 					bool single = s.Length > 0 && s.All(ch => ch == s[0]);
 					if (!single || total == origTotal || origTotal < 0) { lines.Add(r.Raw); continue; }
-					string lead2 = r.Raw.Substring(0, r.Raw.Length - r.Raw.TrimStart().Length);
-					lines.Add(lead2 + new string(s[0], Math.Max(3, s.Length + total - origTotal)));
+					string lead = r.Raw.Substring(0, r.Raw.Length - r.Raw.TrimStart().Length);
+					lines.Add(lead + new string(s[0], Math.Max(3, s.Length + total - origTotal)));
 					continue;
 				}
 				var sb = new StringBuilder(Indent);

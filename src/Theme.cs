@@ -99,10 +99,10 @@ namespace Ixvavex
         {
             // Any miss, whether an unknown theme, an unknown item or hex that won't parse, yields
             // Gray rather than throwing.
-            Dictionary<string, string> theme0;
+            Dictionary<string, string> preset;
             string hex;
             System.Drawing.Color c;
-            if (!Presets.TryGetValue(theme, out theme0) || !theme0.TryGetValue(item, out hex) || !TryParse(hex, out c))
+            if (!Presets.TryGetValue(theme, out preset) || !preset.TryGetValue(item, out hex) || !TryParse(hex, out c))
                 return System.Drawing.Color.Gray;
             return c;
         }
