@@ -464,8 +464,7 @@ namespace Ixvavex {
     // If the nearest header is already folded, the search climbs to enclosing headers until it
     // finds one that is not folded.
     while (h >= 0 && folds.Contains(h)) {
-     int up = h > 0 ? HeaderOf(h - 1) : -1;
-     h = up;
+     h = h > 0 ? HeaderOf(h - 1) : -1;
     }
     if (h < 0 || BlockEnd(h) < Caret.Line) return false;
     ToggleFold(h); return true;
@@ -970,7 +969,7 @@ namespace Ixvavex {
     int ty, th;
     if (!SbThumb(out ty, out th)) return;
     // The thumb's top edge, minus the grab offset, is mapped back linearly onto 0..MaxTop.
-    top = (int)Math.Round((double)MaxTop * (double)(e.Y - sbGrab) / Math.Max(1, ClientSize.Height - th));
+    top = (int)Math.Round((double)MaxTop * (e.Y - sbGrab) / Math.Max(1, ClientSize.Height - th));
     Scrolled(); Invalidate(); return;
    }
    bool on = SbTrack.Contains(e.Location);

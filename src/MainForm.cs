@@ -520,10 +520,9 @@ namespace Ixvavex
 			Menus.Head(m, L.T("この文字コードで読み直す", "Reopen with encoding"));
 			foreach (int cp in DocFile.CodePages)
 			{
-				int c = cp;
 				Menus.Add(m, DocFile.EncName(cp), delegate
 				{
-					if (doc.Path != null && File.Exists(doc.Path) && ConfirmDiscard()) Open(doc.Path, DocFile.Get(c));
+					if (doc.Path != null && File.Exists(doc.Path) && ConfirmDiscard()) Open(doc.Path, DocFile.Get(cp));
 				}).Enabled = doc.Path != null;
 			}
 			Menus.Sep(m);
@@ -568,9 +567,8 @@ namespace Ixvavex
 		{
 			var m = NewMenu();
 			Menus.Head(m, L.T("タブの幅", "Tab width"));
-			foreach (int t in new int[] { 2, 4, 8 })
+			foreach (int v in new int[] { 2, 4, 8 })
 			{
-				int v = t;
 				Menus.Add(m, v.ToString(), delegate { ed.TabSize = v; ed.Invalidate(); bar.Invalidate(); }, ed.TabSize == v);
 			}
 			Menus.Sep(m);
@@ -1322,9 +1320,8 @@ namespace Ixvavex
 				if (choices == null) { choices = MacInfo.CopyChoices(line, p.Col); mac = choices != null; }
 				if (choices != null)
 				{
-					foreach (string[] c2 in choices)
+					foreach (string[] c in choices)
 					{
-						string[] c = c2;
 						Menus.Add(m, L.T("コピー：", "Copy: ") + c[1] + (mac ? "" : "\u3000（" + c[0] + "）"), delegate { CopyValue(mac ? "MAC" : c[0], c[1]); });
 					}
 					Menus.Sep(m);

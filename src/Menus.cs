@@ -34,11 +34,10 @@ namespace Ixvavex {
 
     static class Menus {
         public static ContextMenuStrip New(Font f) {
-            ContextMenuStrip m = new ContextMenuStrip {
+            return new ContextMenuStrip {
                 Renderer = new ToolStripProfessionalRenderer(new MenuColors()) { RoundedEdges = false },
                 ShowImageMargin = false, Font = f, BackColor = Theme.PopupBg, ForeColor = Theme.Text
             };
-            return m;
         }
         public static ToolStripMenuItem Add(this ContextMenuStrip m, string text, Action act,
                                             bool current = false, string keys = null) {

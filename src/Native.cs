@@ -142,7 +142,6 @@ namespace Ixvavex
         static bool uxOk = System.Type.GetType("Mono.Runtime") == null;
         // Keyed weakly so hooked controls can still be collected once they are gone.
         static readonly ConditionalWeakTable<Control, object> hooked = new ConditionalWeakTable<Control, object>();
-        static object hookMark;
         /// <summary>
         /// A no-op until the control has a handle, which is why ThemeTree also hooks HandleCreated.
         /// Combo boxes get the CFD class and everything else gets Explorer, each with a DarkMode_
@@ -174,7 +173,8 @@ namespace Ixvavex
         public static void ThemeTree(Control root)
         {
             if (root == null) return;
-            if (hooked.TryGetValue(root, out hookMark)) { ThemeOne(root); foreach (Control c in root.Controls) ThemeTree(c); return; }
+            object mark;
+            if (hooked.TryGetValue(root, out mark)) { ThemeOne(root); foreach (Control c in root.Controls) ThemeTree(c); return; }
             hooked.Add(root, new object());
             ThemedParts.Attach(root);
             root.HandleCreated += delegate

@@ -281,7 +281,7 @@ namespace Ixvavex
                 string t = cb.Items[e.Index].ToString();
                 // Only the font box dims non-monospaced names; the bounds check keeps its index
                 // inside fontNames.
-                bool dim = (object)cb == (object)fontBox && e.Index > 0 && e.Index < fontNames.Count && !mono.Contains(fontNames[e.Index]);
+                bool dim = cb == fontBox && e.Index > 0 && e.Index < fontNames.Count && !mono.Contains(fontNames[e.Index]);
                 Rectangle r = center ? e.Bounds : new Rectangle(e.Bounds.X + 6, e.Bounds.Y, e.Bounds.Width - 6, e.Bounds.Height);
                 TextRenderer.DrawText(e.Graphics, t, cb.Font, r, sel ? Theme.CursorText : (dim ? Theme.Dim : Theme.Text),
                     (center ? TextFormatFlags.HorizontalCenter : 0) | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);

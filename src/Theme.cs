@@ -161,7 +161,7 @@ namespace Ixvavex
             // This must run after the colour fields are set, because LoadExt checks IsLight and
             // Readable reads Bg. The shared ExtColors section loads first, then the theme's own
             // section, such as ExtColors.Light, overwrites any extension it repeats.
-            ext.Clear(); dirColor = null; LoadExt(ini, "ExtColors"); LoadExt(ini, "ExtColors." + Name);
+            ext.Clear(); LoadExt(ini, "ExtColors"); LoadExt(ini, "ExtColors." + Name);
         }
 
         // ファイル名での色分け（拡張子→色）
@@ -226,7 +226,6 @@ namespace Ixvavex
             System.Drawing.Color c;
             return ext.TryGetValue(e.TrimStart('.'), out c) ? c : (System.Nullable<System.Drawing.Color>)null;
         }
-        static System.Nullable<System.Drawing.Color> dirColor;
 
         // 設定画面の項目一覧（ini の [Colors] に対応）
         public static readonly string[][] Items = new string[][]
