@@ -905,7 +905,7 @@ namespace Ixvavex
 			if (ex != null) { markers.Remove(ex); MarkersChanged(); Say(L.F("マーカー「{0}」を消しました", "Removed marker \"{0}\"", text), Theme.Info); return; }
 			// The limit is checked after the removal case, so a marker can still be toggled off
 			// when all 6 are used.
-			if (markers.Count >= 6) { Say(L.F("マーカーは {0} 個までです（下の帯で右クリックすると消せます）", "Up to {0} markers (right-click one in the strip to remove it)", 6), Theme.Err); return; }
+			if (markers.Count >= Marker.Max) { Say(L.F("マーカーは {0} 個までです（下の帯で右クリックすると消せます）", "Up to {0} markers (right-click one in the strip to remove it)", Marker.Max), Theme.Err); return; }
 			// The lowest free colour index is taken; with at most 6 markers it stays in 0..5.
 			int color = 0;
 			while (markers.Exists(m => m.Color == color)) color++; // まだ使っていない色
@@ -1664,7 +1664,7 @@ namespace Ixvavex
 		{
 			// The shortcut table is built in the current language each time it is shown; rows with
 			// an empty second cell act as section headings.
-			Dlg.Table(this, "Vega 0.17.1" + L.T("\u3000キー操作", "  Keyboard shortcuts"), new string[][]
+			Dlg.Table(this, "Vega " + Cfg.Version + L.T("\u3000キー操作", "  Keyboard shortcuts"), new string[][]
 			{
 				new string[] { L.T("探す・置き換える", "Find / Replace"), "" },
 				new string[] { "Ctrl+F", L.T("検索", "Find") },

@@ -62,7 +62,7 @@ namespace Ixvavex
 			// s must be non-null here. A zoom is kept only while it still fits the new data, with
 			// `from` allowed below Min within its first bar, as Rebuild aligns it, and `to` up to
 			// one second (10,000,000 ticks) past Max; otherwise the full range is shown.
-			if ( !zoomed || scan.Stamped == 0 || from + step <= scan.Min || to > scan.Max + 10000000L ) {
+			if ( !zoomed || scan.Stamped == 0 || from + step <= scan.Min || to > scan.Max + TimeSpan.TicksPerSecond ) {
 				zoomed = false;
 				from = scan.Min;
 				to = scan.Max;
@@ -163,7 +163,7 @@ namespace Ixvavex
 		string StepName ()
 		{
 			// Truncates to whole units, so 5400 seconds shows as 1h.
-			long s = step / 10000000L;
+			long s = step / TimeSpan.TicksPerSecond;
 			if ( s < 60 ) return L.F ( "{0} 秒", "{0}s", s );
 			if ( s < 3600 ) return L.F ( "{0} 分", "{0}min", s / 60 );
 			if ( s < 86400 ) return L.F ( "{0} 時間", "{0}h", s / 3600 );
