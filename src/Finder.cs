@@ -265,8 +265,10 @@ namespace Ixvavex
             return count;
         }
 
-        /// <summary>件数。上限に達したら打ち切り（cap を返す）。</summary>
-        /// <summary>150 ms を超えたら -1 を返す（入力の合間に走らせ、次の入力があれば諦める）。</summary>
+        /// <summary>
+        /// 件数。上限に達したら打ち切り（cap を返す）。150 ms を超えたら -1 を返す（入力の合間に走らせ、
+        /// 次の入力があれば諦める）。
+        /// </summary>
         public int Count(TextBuffer b, int cap)
         {
             // Returns cap as soon as it is reached, -1 on the time limit, or otherwise the exact
