@@ -7,7 +7,11 @@
  * first paint. The form's KeyDown handler also closes it on Return or Escape.
  */
 using System;
+using System.Diagnostics;
 using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Drawing.Imaging;
+using System.IO;
 using System.Windows.Forms;
 
 namespace Ixvavex
@@ -49,7 +53,7 @@ namespace Ixvavex
         {
             try
             {
-                using (System.IO.Stream stream = typeof(AboutForm).Assembly.GetManifestResourceStream(name))
+                using (Stream stream = typeof(AboutForm).Assembly.GetManifestResourceStream(name))
                     if (stream != null)
                         using (Image img = Image.FromStream(stream)) return new Bitmap(img);
             }
@@ -100,23 +104,21 @@ namespace Ixvavex
             {
                 Graphics g = e.Graphics;
                 g.Clear(Theme.Bg);
-                g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-                g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
-                g.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
+                g.SmoothingMode = SmoothingMode.AntiAlias;
+                g.InterpolationMode = InterpolationMode.HighQualityBicubic;
+                g.PixelOffsetMode = PixelOffsetMode.HighQuality;
                 TextFormatFlags center = TextFormatFlags.HorizontalCenter |
                     TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak;
 
                 // Soft glow behind the hero art.
-                using (System.Drawing.Drawing2D.GraphicsPath gp =
-                    new System.Drawing.Drawing2D.GraphicsPath())
+                using (GraphicsPath gp = new GraphicsPath())
                 {
                     // The ellipse runs past the left, right and top edges, so only its lower part
                     // shows. Its centre point sits near the top middle, where the glow is
                     // strongest at alpha 70, and it fades to transparent at the rim.
                     Rectangle rc = new Rectangle(-S(80), -S(190), W + S(160), S(440));
                     gp.AddEllipse(rc);
-                    using (System.Drawing.Drawing2D.PathGradientBrush pgb =
-                        new System.Drawing.Drawing2D.PathGradientBrush(gp)
+                    using (PathGradientBrush pgb = new PathGradientBrush(gp)
                         {
                             CenterColor = Color.FromArgb(70, VegaBlue),
                             SurroundColors = new Color[] { Color.FromArgb(0, VegaBlue) },
@@ -133,16 +135,14 @@ namespace Ixvavex
                 int artH = logo != null ? (int)Math.Round(logo.Height * (double)artW / logo.Width) : S(120);
                 int artX = (W - artW) / 2;
                 int artY = S(44);
-                using (System.Drawing.Drawing2D.GraphicsPath gp =
-                        new System.Drawing.Drawing2D.GraphicsPath())
+                using (GraphicsPath gp = new GraphicsPath())
                 {
                     // A flat ellipse, S(52) tall and slightly wider than the art, is centred on
                     // the art's bottom edge. It is filled before the logo is drawn, so the image
                     // sits over it.
                     Rectangle rc = new Rectangle(artX - S(10), artY + artH - S(26), artW + S(20), S(52));
                     gp.AddEllipse(rc);
-                    using (System.Drawing.Drawing2D.PathGradientBrush pgb =
-                            new System.Drawing.Drawing2D.PathGradientBrush(gp))
+                    using (PathGradientBrush pgb = new PathGradientBrush(gp))
                     {
                         pgb.CenterColor = Color.FromArgb(70, VegaBlue);
                         pgb.SurroundColors = new Color[] { Color.FromArgb(0, VegaBlue) };
@@ -187,11 +187,9 @@ namespace Ixvavex
                 {
                     // The height is fixed at S(24) and the width follows the image's aspect ratio.
                     int sh = S(24), sw = (int)Math.Round(devLogo.Width * (double)sh / devLogo.Height);
-                    using (System.Drawing.Imaging.ImageAttributes ia =
-                        new System.Drawing.Imaging.ImageAttributes())
+                    using (ImageAttributes ia = new ImageAttributes())
                     {
-                        System.Drawing.Imaging.ColorMatrix cm =
-                            new System.Drawing.Imaging.ColorMatrix();
+                        ColorMatrix cm = new ColorMatrix();
                         // Matrix33 scales the alpha channel, so the logo is drawn at 82% opacity.
                         cm.Matrix33 = 0.82f;
                         ia.SetColorMatrix(cm);
@@ -266,7 +264,7 @@ namespace Ixvavex
                 if (linkRect.Contains(e.Location))
                 {
                     // The URL is opened through the shell, and any failure to start it is ignored.
-                    try { System.Diagnostics.Process.Start(Url); } catch { }
+                    try { Process.Start(Url); } catch { }
                 }
                 else if (closeRect.Contains(e.Location))
                 {

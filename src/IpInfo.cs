@@ -8,6 +8,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 
 namespace Ixvavex
 {
@@ -36,10 +37,10 @@ namespace Ixvavex
 
         // 999.1.2.3 and 10.0.0.0.0 are not addresses; \b would still let the
         // first through on its tail.
-        private static readonly System.Text.RegularExpressions.Regex Rx =
-            new System.Text.RegularExpressions.Regex(
+        private static readonly Regex Rx =
+            new Regex(
                 @"(?<![\w.])([0-9]{1,3})\.([0-9]{1,3})\.([0-9]{1,3})\.([0-9]{1,3})(?:/([0-9]{1,2}))?(?!\w|\.\d|/\d)",
-                System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+                RegexOptions.CultureInvariant);
 
         /// <summary>
         /// Returns the accepted addresses of a line in left-to-right order. A match with an octet
@@ -50,7 +51,7 @@ namespace Ixvavex
             var r = new List<Tok>();
             // No dot, no address; very long lines are skipped.
             if (line.Length > 4000 || line.IndexOf('.') < 0) return r;
-            foreach (System.Text.RegularExpressions.Match m in Rx.Matches(line))
+            foreach (Match m in Rx.Matches(line))
             {
                 uint a = 0;
                 bool ok = true;

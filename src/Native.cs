@@ -139,7 +139,7 @@ namespace Ixvavex
         /// <summary>
         /// Starts false under Mono, so no uxtheme call is ever made there.
         /// </summary>
-        static bool uxOk = System.Type.GetType("Mono.Runtime") == null;
+        static bool uxOk = Type.GetType("Mono.Runtime") == null;
         // Keyed weakly so hooked controls can still be collected once they are gone.
         static readonly ConditionalWeakTable<Control, object> hooked = new ConditionalWeakTable<Control, object>();
         /// <summary>

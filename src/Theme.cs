@@ -9,6 +9,10 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Drawing;
+using System.Globalization;
+using System.IO;
+using System.Reflection;
 
 namespace Ixvavex
 {
@@ -18,44 +22,44 @@ namespace Ixvavex
         /// Apply finds every public static Color field here by its name, so a new field needs a
         /// matching preset key or ini value, or it is set to Color.Empty.
         /// </summary>
-        public static System.Drawing.Color Bg;
-        public static System.Drawing.Color BgLog;
-        public static System.Drawing.Color Border;
-        public static System.Drawing.Color Divider;
+        public static Color Bg;
+        public static Color BgLog;
+        public static Color Border;
+        public static Color Divider;
 
-        public static System.Drawing.Color Text;
-        public static System.Drawing.Color TextDir;
-        public static System.Drawing.Color Dim;
-        public static System.Drawing.Color Faint;
-        public static System.Drawing.Color Header;
-        public static System.Drawing.Color HeaderAct;
+        public static Color Text;
+        public static Color TextDir;
+        public static Color Dim;
+        public static Color Faint;
+        public static Color Header;
+        public static Color HeaderAct;
 
-        public static System.Drawing.Color CursorAct;
-        public static System.Drawing.Color CursorIna;
-        public static System.Drawing.Color CursorText;
-        public static System.Drawing.Color CursorDim;
+        public static Color CursorAct;
+        public static Color CursorIna;
+        public static Color CursorText;
+        public static Color CursorDim;
 
-        public static System.Drawing.Color MarkBg;
-        public static System.Drawing.Color MarkBar;
-        public static System.Drawing.Color MarkRing;
-        public static System.Drawing.Color Accent;
+        public static Color MarkBg;
+        public static Color MarkBar;
+        public static Color MarkRing;
+        public static Color Accent;
 
-        public static System.Drawing.Color PopupBg;
-        public static System.Drawing.Color Ok;
-        public static System.Drawing.Color Err;
-        public static System.Drawing.Color Busy;
-        public static System.Drawing.Color Info;
-        public static System.Drawing.Color Scroll;
+        public static Color PopupBg;
+        public static Color Ok;
+        public static Color Err;
+        public static Color Busy;
+        public static Color Info;
+        public static Color Scroll;
 
         // 内蔵ビューア
-        public static System.Drawing.Color FolderIcon;
-        public static System.Drawing.Color ViewerBg;
-        public static System.Drawing.Color ViewerText;
-        public static System.Drawing.Color ViewerLineNo;
-        public static System.Drawing.Color ViewerAccent;
-        public static System.Drawing.Color ViewerDim;
-        public static System.Drawing.Color ViewerCode;
-        public static System.Drawing.Color ViewerRule;
+        public static Color FolderIcon;
+        public static Color ViewerBg;
+        public static Color ViewerText;
+        public static Color ViewerLineNo;
+        public static Color ViewerAccent;
+        public static Color ViewerDim;
+        public static Color ViewerCode;
+        public static Color ViewerRule;
 
         /// <summary>
         /// After Apply this is always exactly Dark, Vega or Light, so IsLight can compare it with
@@ -95,22 +99,22 @@ namespace Ixvavex
         };
 
         // プリセットの色（見つからなければ灰色）
-        public static System.Drawing.Color Preset(string theme, string item)
+        public static Color Preset(string theme, string item)
         {
             // Any miss, whether an unknown theme, an unknown item or hex that won't parse, yields
             // Gray rather than throwing.
             Dictionary<string, string> preset;
             string hex;
-            System.Drawing.Color c;
+            Color c;
             if (!Presets.TryGetValue(theme, out preset) || !preset.TryGetValue(item, out hex) || !TryParse(hex, out c))
-                return System.Drawing.Color.Gray;
+                return Color.Gray;
             return c;
         }
 
         /// <summary>
         /// Writes RRGGBB in upper case and drops alpha, which is the format TryParse reads back.
         /// </summary>
-        public static string Hex(System.Drawing.Color c) { return c.R.ToString("X2") + c.G.ToString("X2") + c.B.ToString("X2"); }
+        public static string Hex(Color c) { return c.R.ToString("X2") + c.G.ToString("X2") + c.B.ToString("X2"); }
 
         /// <summary>
         /// Each argument is split at its first '=', so an item name cannot contain '='; a repeated
@@ -128,14 +132,14 @@ namespace Ixvavex
         /// always 255. Example: "#102030" parses to v = 0x102030, giving R 16, G 32 and B 48. On
         /// failure c is left as Color.Empty.
         /// </summary>
-        public static bool TryParse(string s, out System.Drawing.Color c)
+        public static bool TryParse(string s, out Color c)
         {
-            c = System.Drawing.Color.Empty;
+            c = Color.Empty;
             if (s == null) return false;
             s = s.Trim().TrimStart('#');
             int v;
-            if (s.Length == 6 && int.TryParse(s, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out v))
-            { c = System.Drawing.Color.FromArgb(255, (v >> 16) & 255, (v >> 8) & 255, v & 255); return true; }
+            if (s.Length == 6 && int.TryParse(s, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out v))
+            { c = Color.FromArgb(255, (v >> 16) & 255, (v >> 8) & 255, v & 255); return true; }
             return false;
         }
 
@@ -148,10 +152,10 @@ namespace Ixvavex
             Name = string.Equals(nm, "Light", StringComparison.OrdinalIgnoreCase) ? "Light"
                  : string.Equals(nm, "Vega", StringComparison.OrdinalIgnoreCase) ? "Vega" : "Dark";
             Dictionary<string, string> pr = Presets[Name];
-            foreach (System.Reflection.FieldInfo f in typeof(Theme).GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static))
+            foreach (FieldInfo f in typeof(Theme).GetFields(BindingFlags.Public | BindingFlags.Static))
             {
-                if (f.FieldType != typeof(System.Drawing.Color)) continue;
-                System.Drawing.Color c;
+                if (f.FieldType != typeof(Color)) continue;
+                Color c;
                 string o = ini.Get("Colors", f.Name, null);
                 // An ini value wins only if it parses; otherwise the preset value is used, and
                 // with neither the field becomes Color.Empty.
@@ -165,7 +169,7 @@ namespace Ixvavex
         }
 
         // ファイル名での色分け（拡張子→色）
-        static readonly Dictionary<string, System.Drawing.Color> ext = new Dictionary<string, System.Drawing.Color>(StringComparer.OrdinalIgnoreCase);
+        static readonly Dictionary<string, Color> ext = new Dictionary<string, Color>(StringComparer.OrdinalIgnoreCase);
 
         // section のキーは空白・カンマ区切りの拡張子（複数可、'.' は省略可）
         static void LoadExt(Ini ini, string section)
@@ -176,7 +180,7 @@ namespace Ixvavex
             if (!ini.Data.TryGetValue(section, out sec)) return;
             foreach (KeyValuePair<string, string> kv in sec)
             {
-                System.Drawing.Color c;
+                Color c;
                 if (!TryParse(kv.Value, out c)) continue;
                 if (IsLight) c = Readable(c);   // ライト背景でも読める明るさまで落とす
                 // Example: the key ".TXT, md log" maps "txt", "md" and "log" to one colour. The
@@ -191,11 +195,11 @@ namespace Ixvavex
         }
 
         // 背景とのコントラスト比（WCAG）が 3.6:1 に届くまで濃くする
-        static System.Drawing.Color Readable(System.Drawing.Color c)
+        static Color Readable(Color c)
         {
             // Relative luminance of a colour, from its sRGB channels converted to linear light and
             // weighted 0.2126, 0.7152 and 0.0722.
-            Func<System.Drawing.Color, double> lum = x =>
+            Func<Color, double> lum = x =>
             {
                 Func<double, double> ch = v => { v /= 255; return v <= 0.03928 ? v / 12.92 : Math.Pow((v + 0.055) / 1.055, 2.4); };
                 return 0.2126 * ch(x.R) + 0.7152 * ch(x.G) + 0.0722 * ch(x.B);
@@ -210,21 +214,21 @@ namespace Ixvavex
                 // Each pass scales every channel by 0.88 and truncates. At most 12 passes run,
                 // leaving about 0.88^12 ≈ 0.22 of each original channel, and the ratio is not
                 // checked again after the last pass.
-                c = System.Drawing.Color.FromArgb((int)(c.R * 0.88), (int)(c.G * 0.88), (int)(c.B * 0.88));
+                c = Color.FromArgb((int)(c.R * 0.88), (int)(c.G * 0.88), (int)(c.B * 0.88));
             }
             return c;
         }
 
-        public static System.Nullable<System.Drawing.Color> NameColor(string fileName, bool isDir)
+        public static Color? NameColor(string fileName, bool isDir)
         {
             if (isDir) return null;   // フォルダ名は拡張子で色分けしない
             // GetExtension returns only the last dotted part, so "a.tar.gz" is looked up as "gz",
             // and the case-insensitive table makes ".GZ" match too.
-            string e = System.IO.Path.GetExtension(fileName);
+            string e = Path.GetExtension(fileName);
             // A name without an extension, such as "Makefile", gets no colour.
             if (string.IsNullOrEmpty(e)) return null;
-            System.Drawing.Color c;
-            return ext.TryGetValue(e.TrimStart('.'), out c) ? c : (System.Nullable<System.Drawing.Color>)null;
+            Color c;
+            return ext.TryGetValue(e.TrimStart('.'), out c) ? c : (Color?)null;
         }
 
         // 設定画面の項目一覧（ini の [Colors] に対応）
