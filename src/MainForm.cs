@@ -128,7 +128,7 @@ namespace Ixvavex
 		private bool countDirty;    // 編集したので件数を取り直す
 
 		// 装置のプロンプトの行（「router#show ...」など）
-		private static readonly Regex Prompt = new Regex(@"^\S+[#>]\s*($|sh(ow)?\b)", RegexOptions.IgnoreCase);
+		internal static readonly Regex Prompt = new Regex(@"^\S+[#>]\s*($|sh(ow)?\b)", RegexOptions.IgnoreCase);
 
 		// ------------------------------------------------------------ 見た目
 
